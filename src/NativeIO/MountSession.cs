@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using System.Security.Permissions;
 using Melretro.SQLsafe.Service.Filter.InstantRestore;
 using Melretro.SQLsafe.Service.Filter.XBlade;
@@ -83,6 +84,19 @@ namespace NativeIO {
             BackupNativeMethods.SetNumberOfWorkerThreads(XBHydrateHandle, operation.NumberOfWorkerThreads);
         }
 
+        /// <summary>
+        /// Hands the mount info to the engine. MountPath then holds the mount's key; a failed mount
+        /// throws XBException with the engine's error text.
+        /// </summary>
+        public void Mount() {
+            StringBuilder mountKey = new StringBuilder(1024);
+            if (!BackupNativeMethods.WrapMount(XBHydrateHandle, mountKey, mountKey.Capacity)) {
+                string errorMessage = null;
+                throw new XBException("Failed to mount the backup files.", errorMessage);
+            }
+            MountPath = mountKey.ToString();
+        }
+
         ~MountSession() {
             Dispose(false);
         }
@@ -90,6 +104,13 @@ namespace NativeIO {
         public void Dispose() {
             Dispose(true);
             GC.SuppressFinalize(this);
+        }
+
+        private void Dispose(bool disposing) {
+            if (XBHydrateHandle != IntPtr.Zero) {
+                BackupNativeMethods.FreeMountInfo(XBHydrateHandle);
+                XBHydrateHandle = IntPtr.Zero;
+            }
         }
     }
 }

@@ -463,7 +463,7 @@ namespace Melretro.SQLsafe.Service.Filter
       try
       {
         // Metadata of user-cancelled operations is left on disk.
-        if (operation.StatusCode != OperationStatusCode.UserCanceled)
+        if (operation.StatusCode != OperationStatusCode.OperationCanceledByUser)
         {
           // If the plain name is gone, the same name with ".completed" appended is deleted
           // instead, for example "name.ext" becomes "name.ext.completed".

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Security.Permissions;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Encryption;
-using Melretro.SQLsafe.Shared.Messenger;
 using Melretro.SQLsafe.Shared.Security;
 using Melretro.SQLsafe.Shared.Service;
 using Melretro.SQLsafe.Shared.Service.Backup;

@@ -6,7 +6,8 @@ using System.Runtime.InteropServices;
 namespace NativeInterop
 {
     /// <summary>
-    /// P/Invoke entry points into XBlade.dll, all declared Cdecl. A native MountInfo is held here
+    /// P/Invoke entry points into XBlade.dll, all declared Cdecl but the two __stdcall ones,
+    /// PauseHydration and ResumeHydration, which are declared StdCall. A native MountInfo is held here
     /// only as an nint, so every Set and Add call must run before FreeMountInfo releases it.
     /// </summary>
     static class BackupNativeMethods
@@ -205,11 +206,11 @@ namespace NativeInterop
         public static extern bool DatabaseHydrationDone([MarshalAs(UnmanagedType.LPWStr)]string p0, [MarshalAs(UnmanagedType.U4)]out HydrationStatus p1);
 
         // SQL5CORE_API bool __stdcall PauseHydration(const WCHAR *DBName);
-        [DllImport("XBlade.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("XBlade.dll", CallingConvention = CallingConvention.StdCall)]
         public static extern bool PauseHydration([MarshalAs(UnmanagedType.LPWStr)]string p0);
 
         // SQL5CORE_API bool __stdcall ResumeHydration(const WCHAR *wszDBName);
-        [DllImport("XBlade.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("XBlade.dll", CallingConvention = CallingConvention.StdCall)]
         public static extern bool ResumeHydration([MarshalAs(UnmanagedType.LPWStr)]string p0);
     }
 }

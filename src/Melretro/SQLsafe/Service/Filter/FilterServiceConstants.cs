@@ -18,6 +18,6 @@ namespace Melretro.SQLsafe.Service.Filter
         /// <summary>
         /// Format item {0} is the database name and {1} is the data file path.
         /// </summary>
-        internal const string CreateVirtualDatabase = "CREATE DATABASE {0} ON PRIMARY (FILENAME = '{1}') FOR ATTACH GO";
+        internal const string CreateVirtualDatabase = "CREATE DATABASE {0} ON PRIMARY (FILENAME = '{1}') FOR ATTACH";
     }
 }

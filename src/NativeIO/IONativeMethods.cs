@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using System.Runtime.InteropServices;
 
 namespace NativeIO
@@ -11,11 +10,11 @@ namespace NativeIO
     {
         //SQL5CORE_API bool InitializeIOOperations(WCHAR *wszLabel);
         [DllImport("XBlade.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern bool InitializeIOOperations([MarshalAs(UnmanagedType.LPWStr)]string p0);
+        public static extern bool InitializeIOOperations([MarshalAs(UnmanagedType.LPWStr)]string label);
 
         //SQL5CORE_API bool IOAttachVolume(WCHAR *wszVolumeName);
         [DllImport("XBlade.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern bool IOAttachVolume([MarshalAs(UnmanagedType.LPWStr)]string p0);
+        public static extern bool IOAttachVolume([MarshalAs(UnmanagedType.LPWStr)]string volumeName);
 
         //SQL5CORE_API void CleanupFilterNames();
         [DllImport("XBlade.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -23,6 +22,6 @@ namespace NativeIO
 
         //SQL5CORE_API void ClearMountKeyNames(WCHAR *wszLabel);
         [DllImport("XBlade.dll", CallingConvention = CallingConvention.Cdecl)]
-        public static extern void ClearMountKeyNames([MarshalAs(UnmanagedType.LPWStr)]string p0);
+        public static extern void ClearMountKeyNames([MarshalAs(UnmanagedType.LPWStr)]string label);
     }
 }

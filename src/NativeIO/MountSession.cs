@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Security.Permissions;
 using Melretro.SQLsafe.Service.Filter.InstantRestore;
 using Melretro.SQLsafe.Service.Filter.XBlade;
 using Melretro.SQLsafe.Shared;
@@ -10,7 +9,7 @@ using NativeInterop;
 
 namespace NativeIO {
     public sealed partial class MountSession : IDisposable {
-        private IntPtr XBHydrateHandle;
+        private IntPtr mountInfoHandle;
         private string[] restoreOperationMessages;
         public string MountPath;
 
@@ -19,69 +18,68 @@ namespace NativeIO {
         /// target, credentials and tuning. Throws XBException if the native handle cannot be
         /// allocated.
         /// </summary>
-        internal MountSession(HydrateOperationConfig operation, string XBMountInfoHandle) {
-            ArgumentHelper.AssertNotNull(operation, "operation");
+        internal MountSession(HydrateOperationConfig config, string filterDrive) {
+            ArgumentHelper.AssertNotNull(config, "config");
 
-            XBHydrateHandle = BackupNativeMethods.AllocateMountInfo();
-            if (XBHydrateHandle == IntPtr.Zero) {
-                string errorMessage = null;
-                throw new XBException("Failed to create XBlade MountInfo.", errorMessage);
+            mountInfoHandle = BackupNativeMethods.AllocateMountInfo();
+            if (mountInfoHandle == IntPtr.Zero) {
+                throw new XBException("Failed to create XBlade MountInfo.", null);
             }
 
-            for (int backupFileIndex = 0; backupFileIndex < operation.MediaSets.Count; backupFileIndex++) {
+            for (int mediaSetIndex = 0; mediaSetIndex < config.MediaSets.Count; mediaSetIndex++) {
                 // for each backup set, add DBData/Filegroup/Log, BackupFile(s), Move statements, and With statement
-                BackupNativeMethods.BuildBackupInfoFromSet(XBHydrateHandle,
-                                                           (int)operation.MediaSets[backupFileIndex].BackupType + 1, operation.MediaSets[backupFileIndex].BackupSetIndex,
-                                                           operation.MediaSets[backupFileIndex].EncryptionPrivateKey, string.Empty);
+                BackupNativeMethods.BuildBackupInfoFromSet(mountInfoHandle,
+                                                           (int)config.MediaSets[mediaSetIndex].BackupType + 1, config.MediaSets[mediaSetIndex].BackupSetIndex,
+                                                           config.MediaSets[mediaSetIndex].EncryptionPrivateKey, string.Empty);
 
-                foreach (string file in operation.MediaSets[backupFileIndex].AllBackupFiles) {
+                foreach (string file in config.MediaSets[mediaSetIndex].AllBackupFiles) {
                     // This runs for every file before the file is registered, using the
                     // operation's Windows account.
-                    AuthenticationHelper.InitWNet(file, operation.WindowsUsername, operation.WindowsPassword);
-                    BackupNativeMethods.AddBackupSetFilename(XBHydrateHandle, operation.MediaSets[backupFileIndex].BackupType.ToString(), file);
+                    AuthenticationHelper.InitWNet(file, config.WindowsUsername, config.WindowsPassword);
+                    BackupNativeMethods.AddBackupSetFilename(mountInfoHandle, config.MediaSets[mediaSetIndex].BackupType.ToString(), file);
                 }
 
-                if (operation.MediaSets[backupFileIndex].DatabaseFiles.Count > 0) {
-                    foreach (string moveString in MediaSetInfo.GetMoveStrings(operation.MediaSets[backupFileIndex])) {
+                if (config.MediaSets[mediaSetIndex].DatabaseFiles.Count > 0) {
+                    foreach (string moveString in MediaSetInfo.GetMoveStrings(config.MediaSets[mediaSetIndex])) {
                         // AddWith takes a 1-based set number, so set i is passed as i + 1.
-                        BackupNativeMethods.AddWith(XBHydrateHandle, (backupFileIndex + 1), moveString);
+                        BackupNativeMethods.AddWith(mountInfoHandle, (mediaSetIndex + 1), moveString);
                     }
                 }
 
                 // This needs WithKeywords to hold exactly one entry per media set, which the
                 // config constructor builds. Empty entries are skipped.
-                if (!string.IsNullOrEmpty(operation.WithKeywords[backupFileIndex])) {
-                    BackupNativeMethods.AddWith(XBHydrateHandle, (backupFileIndex + 1), operation.WithKeywords[backupFileIndex]);
+                if (!string.IsNullOrEmpty(config.WithKeywords[mediaSetIndex])) {
+                    BackupNativeMethods.AddWith(mountInfoHandle, (mediaSetIndex + 1), config.WithKeywords[mediaSetIndex]);
                 }
             }
 
             // now configure the handle
-            BackupNativeMethods.SetGuid(XBHydrateHandle, operation.RestoreOperationGuid.ToString());
-            Logger.DebugFormat("SetGuid to : {0}", operation.RestoreOperationGuid.ToString());
+            BackupNativeMethods.SetGuid(mountInfoHandle, config.RestoreOperationGuid.ToString());
+            Logger.DebugFormat("SetGuid to : {0}", config.RestoreOperationGuid);
             // The target instance is only set for named instances, meaning a name with a
             // backslash. A default instance leaves it unset.
-            if (operation.InstanceName.Contains("\\")) {
-                BackupNativeMethods.SetTargetInstance(XBHydrateHandle, SqlServerHelper.GetInstanceName(operation.InstanceName));
+            if (config.InstanceName.Contains("\\")) {
+                BackupNativeMethods.SetTargetInstance(mountInfoHandle, SqlServerHelper.GetInstanceName(config.InstanceName));
             }
 
-            BackupNativeMethods.SetTargetDatabase(XBHydrateHandle, operation.DatabaseName);
-            BackupNativeMethods.SetFilterDrive(XBHydrateHandle, XBMountInfoHandle);
+            BackupNativeMethods.SetTargetDatabase(mountInfoHandle, config.DatabaseName);
+            BackupNativeMethods.SetFilterDrive(mountInfoHandle, filterDrive);
 
             BackupNativeMethods.SetMaxTransferSize(string.Empty, 0);
 
             // add windows credentials if present
-            if (!string.IsNullOrEmpty(operation.WindowsPassword)) {
-                BackupNativeMethods.SetFileAccessAccount(XBHydrateHandle, operation.WindowsUsername, operation.WindowsPassword);
+            if (!string.IsNullOrEmpty(config.WindowsPassword)) {
+                BackupNativeMethods.SetFileAccessAccount(mountInfoHandle, config.WindowsUsername, config.WindowsPassword);
             }
 
             // The first argument is true when I/O retry is enabled.
-            BackupNativeMethods.SetIORetryThresholds(XBHydrateHandle,
-                                                     operation.IoErrorRetrySettings.IsDisabled == false,
-                                                     (int)operation.IoErrorRetrySettings.RetryInterval,
-                                                     (int)operation.IoErrorRetrySettings.RetrySeconds,
-                                                     (int)operation.IoErrorRetrySettings.TotalRetrySeconds);
+            BackupNativeMethods.SetIORetryThresholds(mountInfoHandle,
+                                                     !config.IoErrorRetrySettings.IsDisabled,
+                                                     config.IoErrorRetrySettings.RetryInterval,
+                                                     config.IoErrorRetrySettings.RetrySeconds,
+                                                     config.IoErrorRetrySettings.TotalRetrySeconds);
 
-            BackupNativeMethods.SetNumberOfWorkerThreads(XBHydrateHandle, operation.NumberOfWorkerThreads);
+            BackupNativeMethods.SetNumberOfWorkerThreads(mountInfoHandle, config.NumberOfWorkerThreads);
         }
 
         /// <summary>
@@ -90,9 +88,8 @@ namespace NativeIO {
         /// </summary>
         public void Mount() {
             StringBuilder mountKey = new StringBuilder(1024);
-            if (!BackupNativeMethods.WrapMount(XBHydrateHandle, mountKey, mountKey.Capacity)) {
-                string errorMessage = null;
-                throw new XBException("Failed to mount the backup files.", errorMessage);
+            if (!BackupNativeMethods.WrapMount(mountInfoHandle, mountKey, mountKey.Capacity)) {
+                throw new XBException("Failed to mount the backup files.", null);
             }
             MountPath = mountKey.ToString();
         }
@@ -107,9 +104,9 @@ namespace NativeIO {
         }
 
         private void Dispose(bool disposing) {
-            if (XBHydrateHandle != IntPtr.Zero) {
-                BackupNativeMethods.FreeMountInfo(XBHydrateHandle);
-                XBHydrateHandle = IntPtr.Zero;
+            if (mountInfoHandle != IntPtr.Zero) {
+                BackupNativeMethods.FreeMountInfo(mountInfoHandle);
+                mountInfoHandle = IntPtr.Zero;
             }
         }
     }

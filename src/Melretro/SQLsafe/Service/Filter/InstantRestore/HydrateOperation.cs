@@ -79,8 +79,7 @@ namespace Melretro.SQLsafe.Service.Filter.InstantRestore {
                     StatusCode = OperationStatusCode.Success;
                 } else {
                     StatusCode = OperationStatusCode.Failure;
-                    string errorMessage = null;
-                    config.RestoreWarningMessages.Add(new XBException(string.Format("Hydration of database \"{0}\" ended with {1}.", config.DatabaseName, result), errorMessage).Message);
+                    config.RestoreWarningMessages.Add(new XBException(string.Format("Hydration of database \"{0}\" ended with {1}.", config.DatabaseName, result), null).Message);
                 }
                 config.RestoreOperationEndTime = DateTime.Now;
                 OperationManager.UnregisterOperation(this);

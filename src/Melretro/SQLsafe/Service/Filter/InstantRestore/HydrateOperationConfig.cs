@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Permissions;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Security;

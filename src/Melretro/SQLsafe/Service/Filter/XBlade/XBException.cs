@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using System.Security.Permissions;
 using NativeInterop;
 
 namespace Melretro.SQLsafe.Service.Filter.XBlade {

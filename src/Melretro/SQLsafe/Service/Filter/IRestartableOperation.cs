@@ -17,16 +17,16 @@ namespace Melretro.SQLsafe.Service.Filter
         Guid OperationGuid { get; }
 
         void Start();
-        void Shutdown(bool isShuttingDown);
+        void Shutdown(bool disableStatusSender);
         void Cancel();
-        Byte[] Save();
-        void Load(Byte[] data);
+        byte[] Save();
+        void Load(byte[] data);
         OperationStatusCode StatusCode { get; set; }
         RestartableOperationType RestartableOperationType { get; }
         DatabaseCookie GetCookie();
-        void SendProgressStatus(Int32 progress);
-        Boolean IsMatch(Guid guid);
-        String OutputText { get;}
+        void SendProgressStatus(int updateInterval);
+        bool IsMatch(Guid guid);
+        string OutputText { get; }
         CompletionCookie GetCompletionCookie();
     }
 }

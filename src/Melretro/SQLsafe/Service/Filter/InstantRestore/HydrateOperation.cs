@@ -67,7 +67,7 @@ namespace Melretro.SQLsafe.Service.Filter.InstantRestore {
             config.RestoreInfoMessages.Add(string.Format("Database \"{0}\" on {1} is mounted at \"{2}\".", config.DatabaseName, config.InstanceName, mountSession.MountPath));
         }
 
-        public void SendProgressStatus(int progress) {
+        public void SendProgressStatus(int updateInterval) {
             // Nothing is reported once disabled, nor before the mount has succeeded.
             if (!statusEnabled || mountSession == null || mountSession.MountPath == null) {
                 return;
@@ -97,9 +97,9 @@ namespace Melretro.SQLsafe.Service.Filter.InstantRestore {
             StatusCode = OperationStatusCode.OperationCanceledByUser;
         }
 
-        public void Shutdown(bool isShuttingDown) {
+        public void Shutdown(bool disableStatusSender) {
             BackupNativeMethods.PauseHydration(config.DatabaseName);
-            if (isShuttingDown) {
+            if (disableStatusSender) {
                 statusEnabled = false;
             }
         }

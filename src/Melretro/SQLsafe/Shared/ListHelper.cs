@@ -18,7 +18,7 @@ namespace Melretro.SQLsafe.Shared {
         /// <summary>
         /// Returns the items that match, in order.
         /// </summary>
-        public static IEnumerable<T> Filter2<T>(IEnumerable<T> items, Predicate<T> match) {
+        public static IEnumerable<T> Filter<T>(IEnumerable<T> items, Predicate<T> match) {
             List<T> matches = new List<T>();
             foreach (T item in items) {
                 if (match(item)) {

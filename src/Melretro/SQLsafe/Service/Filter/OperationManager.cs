@@ -188,7 +188,7 @@ namespace Melretro.SQLsafe.Service.Filter
       }
       if (!foundMatch)
       {
-        Logger.DebugFormat("Failed to get operation status for the operation {0}",  operationGuid.ToString());
+        Logger.DebugFormat("Failed to get operation status for the operation {0}", operationGuid);
       }
     }
 
@@ -198,13 +198,11 @@ namespace Melretro.SQLsafe.Service.Filter
     /// <returns>A set of all the registered operations.</returns>
     internal static List<IRestartableOperation> GetOperations()
     {
-      List<IRestartableOperation> operations2;
       lock (syncRoot)
       {
         // The copy is taken under the lock so callers can enumerate it without holding syncRoot.
-        operations2 = new List<IRestartableOperation>(operations.Values);
+        return new List<IRestartableOperation>(operations.Values);
       }
-      return operations2;
     }
 
     /// <summary>
@@ -303,12 +301,11 @@ namespace Melretro.SQLsafe.Service.Filter
     {
       List<DatabaseCookie> cookies;
       IRestartableOperation operation;
-      bool disableOperation;
       lock (syncRoot)
       {
         // The matching keys are copied first. Instance names are compared ignoring case. The
         // operations are only shut down here and stay registered.
-        cookies = new List<DatabaseCookie>(ListHelper.Filter2(operations.Keys, delegate(DatabaseCookie cookie) { return cookie.InstanceName.Equals(instanceName, StringComparison.CurrentCultureIgnoreCase);}));
+        cookies = new List<DatabaseCookie>(ListHelper.Filter(operations.Keys, delegate(DatabaseCookie cookie) { return cookie.InstanceName.Equals(instanceName, StringComparison.CurrentCultureIgnoreCase);}));
         Logger.InfoFormat("Shutting down {0} operations for SQL Server {1}.", cookies.Count, instanceName);
         foreach (DatabaseCookie cookie in cookies)
         {
@@ -317,8 +314,7 @@ namespace Melretro.SQLsafe.Service.Filter
           {
             // Disabling the status sender to avoid a crash of this service if an instance has disconnected permanently.
             //         This occurs on a communications error in the progress status thread.
-            disableOperation = true;
-            operation.Shutdown(disableOperation);
+            operation.Shutdown(true);
           }
           catch (Exception e)
           {
@@ -447,7 +443,7 @@ namespace Melretro.SQLsafe.Service.Filter
       }
 
       // Remove the operation from the set of operations.
-        operations.Remove(cookie);
+      operations.Remove(cookie);
 
       // We maintain a completed list of all the operations for viewing of later status by the client
       lock (completedOperationStatusLock)
@@ -521,15 +517,13 @@ namespace Melretro.SQLsafe.Service.Filter
         }
       }
 
+      // wait for any inflight queries to complete
+      for (int t = 4; watcherCount > 0 && t > 0; t--)
       {
-        // wait for any inflight queries to complete
-        for (int t = 4; watcherCount > 0 && t > 0; t--)
-        {
-          // This waits at most 4 times 5 seconds, 20 seconds in all, then returns whether or not
-          // callers remain.
-          Logger.DebugFormat("OperationManager: Waiting for {0} callers to complete...", watcherCount);
-          Thread.Sleep(TimeSpan.FromSeconds(5));
-        }
+        // This waits at most 4 times 5 seconds, 20 seconds in all, then returns whether or not
+        // callers remain.
+        Logger.DebugFormat("OperationManager: Waiting for {0} callers to complete...", watcherCount);
+        Thread.Sleep(TimeSpan.FromSeconds(5));
       }
     }
 
@@ -620,44 +614,42 @@ namespace Melretro.SQLsafe.Service.Filter
         // Completion status of finished operations is kept for a while so the client can retrieve it.
         // All we're doing here is removing completion status entries that are older than two minutes.
 
+        int count;
+        // Thus caution should be taken to make sure that the invoker gets this before cleaning up.
+        lock (completedOperationStatusLock)
         {
-          int count;
-          // Thus caution should be taken to make sure that the invoker gets this before cleaning up.
-          lock (completedOperationStatusLock)
+          count = completedOperationStatus.Count;
+          if (count > 0)
           {
-            count = completedOperationStatus.Count;
-            if (count > 0)
+            // This means that there have been operations that have completed and we need to check to see if
+            // 120 seconds have passed, if yes then delete the operation, if not then we 
+            // leave it as is and check back in another interval.
+            DateTime limit = DateTime.UtcNow.AddSeconds(-120);
+
+            List<DatabaseCookie> removals = new List<DatabaseCookie>();
+
+            foreach (CompletionCookie cookie in completedOperationStatus.Values)
             {
-              // This means that there have been operations that have completed and we need to check to see if
-              // 120 seconds have passed, if yes then delete the operation, if not then we 
-              // leave it as is and check back in another interval.
-              DateTime limit = DateTime.UtcNow.AddSeconds(-(120));
 
-              List<DatabaseCookie> removals = new List<DatabaseCookie>();
-
-              foreach (CompletionCookie cookie in completedOperationStatus.Values)
+              if (cookie.Timestamp < limit)
               {
-
-                if (cookie.Timestamp < limit)
-                {
-                  removals.Add(cookie.Cookie);
-                }
-              }
-
-              foreach (DatabaseCookie cookie in removals)
-              {
-                completedOperationStatus.Remove(cookie);
+                removals.Add(cookie.Cookie);
               }
             }
-          }
 
-          // We wait until this is signalled in case we are rapidly reinitialized.
-          if (updateStatusWorkerEvent.WaitOne(updateInterval*1000))
-          {
-            // The event is set only by HaltOperations or by reinitialization. Otherwise the timed
-            // wait is the pause between passes.
-            break;
+            foreach (DatabaseCookie cookie in removals)
+            {
+              completedOperationStatus.Remove(cookie);
+            }
           }
+        }
+
+        // We wait until this is signalled in case we are rapidly reinitialized.
+        if (updateStatusWorkerEvent.WaitOne(updateInterval*1000))
+        {
+          // The event is set only by HaltOperations or by reinitialization. Otherwise the timed
+          // wait is the pause between passes.
+          break;
         }
       }
       Logger.DebugFormat("Ended status update worker thread.");

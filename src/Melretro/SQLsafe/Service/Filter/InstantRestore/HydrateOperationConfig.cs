@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using Melretro.SQLsafe.Shared;
 using Melretro.SQLsafe.Shared.Encryption;
 using Melretro.SQLsafe.Shared.Security;
@@ -28,15 +29,15 @@ namespace Melretro.SQLsafe.Service.Filter.InstantRestore {
         private bool sentStartStatus;
         private bool databaseWasDeleted;
 
-        private readonly List<String> mailTo = new List<string>();
+        private readonly List<string> mailTo = new List<string>();
         private readonly List<IMediaSetInfo> mediaSets = new List<IMediaSetInfo>();
 
         // Communication between threads
-        private readonly Sync<OperationStatusCode> statusCode = new Sync<OperationStatusCode>(OperationStatusCode.OperationCanceledByUser);
         /// <summary>
         /// StatusCode stays at OperationCanceledByUser until another thread sets a different code,
         /// so an unfinished run reads as canceled.
         /// </summary>
+        private readonly Sync<OperationStatusCode> statusCode = new Sync<OperationStatusCode>(OperationStatusCode.OperationCanceledByUser);
         private readonly Sync<HydrationStatus> xbStatusCode = new Sync<HydrationStatus>(HydrationStatus.HYDRATION_SUCCESSFUL);
 
         private Guid restoreOperationGuid;
@@ -175,7 +176,7 @@ namespace Melretro.SQLsafe.Service.Filter.InstantRestore {
             set { sentStartStatus = value; }
         }
 
-        public List<String> MailTo {
+        public List<string> MailTo {
             get { return mailTo; }
         }
 
@@ -207,7 +208,7 @@ namespace Melretro.SQLsafe.Service.Filter.InstantRestore {
             List<string> restoreCommands = new List<string>();
 
             for (int i = 0; i < mediaSets.Count; i++) {
-                System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
+                StringBuilder stringBuilder = new StringBuilder();
 
                 // CHECKSUM and CONTINUE_AFTER_ERROR are added only for 2005 and later. Older
                 // servers get SKIP instead.
@@ -229,7 +230,7 @@ namespace Melretro.SQLsafe.Service.Filter.InstantRestore {
 
                 // REPLACE is added only to full backups. It is never added to log or other backup
                 // types.
-                if ((mediaSets[i].BackupType == BackupType.Full && restoreConfig.RestoreReplace)) {
+                if (mediaSets[i].BackupType == BackupType.Full && restoreConfig.RestoreReplace) {
                     stringBuilder.Append(", REPLACE");
                 }
 

@@ -26,7 +26,7 @@ namespace Melretro.SQLsafe.Service.Filter.XBlade {
         /// </summary>
         private static string GetXBMessage(string inputMessage) {
             StringBuilder errorMessage = new StringBuilder(1024);
-            BackupNativeMethods.XBGetXBError(inputMessage, errorMessage, 1024);
+            BackupNativeMethods.XBGetXBError(inputMessage, errorMessage, errorMessage.Capacity);
             return errorMessage.ToString();
         }
     }
